@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using ShredderCOM.net;
 using ShredderComInterop.Misc;
 
@@ -8,6 +9,23 @@ namespace ShredderComInterop.Wiper {
         long _totalSize;
         long _shreddedBytesInSession = 0;
         double _actionPercent = 0;
+
+		public EntireDiskWipeOperation(WipeMethod method, Settings settings, string[] itemsToWipe) :
+			base(method, settings, itemsToWipe, (s, f) => {
+				int rest;
+				s.WipeEntireDisk(f.Replace("\\", ""), out rest);
+				ExceptionHelper.HandleErrorResult(rest);
+			}){
+
+            this._totalSize = 0;
+            this._fileSize = new long[itemsToWipe.Length];
+			for(int i = 0; i < itemsToWipe.Length; i++){
+				var info = new DriveInfo(itemsToWipe[i].Substring(0, 1));
+                this._totalSize += info.TotalSize;
+                this._fileSize[i] = info.TotalSize;
+			}
+            this._progress.OverallProgress.TotalBytes = this._totalSize;
+		}
 
         protected override void WipeAction(string item) {
             _actionPercent = 0;

@@ -1,0 +1,8 @@
+namespace ShredderComInterop.Wiper {
+    public enum LicenseState {
+        Registered,
+        Expired,
+        IsEvaluation,
+        IsLimited
+    }
+}

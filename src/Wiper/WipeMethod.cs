@@ -1,0 +1,4 @@
+namespace ShredderComInterop.Wiper {
+    public class WipeMethod {
+    }
+}
