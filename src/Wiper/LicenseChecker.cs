@@ -109,7 +109,7 @@ namespace ShredderComInterop.Wiper {
             string sn, key, sign, em;
             ExceptionHelper.HandleErrorResult(shredder.GetLicenseRequest(out key, out sn, out em, out sign));
 			string license, exc;
-			var result = this.GetLicenseKeyFromLicenseServer(key, sn, em, sign, out license, out exc);
+			var result = this.GetLicenseKeyFromLicenseServer(key, sn, sign, em, out license, out exc);
 			if(result){
                 ExceptionHelper.HandleErrorResult(shredder.SetLicense(license));
 				// update licese info.
