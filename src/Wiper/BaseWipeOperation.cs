@@ -54,6 +54,20 @@ namespace ShredderComInterop.Wiper {
             this._itemsToWipe = Verify.CheckNull(itemsToWipe);
             this._wipeAction = action;
         }
+        protected override void OnDoWork(DoWorkEventArgs e) {
+            var license = new LicenseChecker();
+            this._limitation = license.State == LicenseState.Registered ? int.MaxValue : license.TrialCount;
+            this.IsEvaluation = license.State == LicenseState.IsEvaluation;
+
+            this.completeEvent = new ManualResetEvent(false);
+            var engine = new ShredderClass();
+            engine.OnProgress += this.onProgress;
+            engine.OnStatus += this.onStatus;
+            engine.OnComplete += () => this.completeEvent.Set();
+            this.shredder = engine;
+            this.DoWorkAction(e, ref this._isError);
+        }
+
         protected virtual void DoWorkAction(DoWorkEventArgs e, ref bool isError) {
             ShredderComInterop.Misc.Log.Info("DoWorkAction starting.");
 
