@@ -60,7 +60,7 @@ namespace ShredderComInterop.Undeleter
             // Only scans that finished without an exception add records; skipped or failed drives
             // add nothing.
             return _operations
-                .Where(u => u.Exception == null && u.IsCompleted)
+                .Where(u => u.IsCompletedSuccessfully)
                 .SelectMany(u => u.Result);
         }
 
