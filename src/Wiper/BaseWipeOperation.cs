@@ -71,7 +71,7 @@ namespace ShredderComInterop.Wiper {
         protected virtual void DoWorkAction(DoWorkEventArgs e, ref bool isError) {
             ShredderComInterop.Misc.Log.Info("DoWorkAction starting.");
 
-            if( this.suspendme.WaitOne(1) ) {
+            if( !this.suspendme.WaitOne(1) ) {
                 this.suspendme.Set();
             }
 
@@ -88,6 +88,7 @@ namespace ShredderComInterop.Wiper {
                 if( this.SuspendWipeActionEvent != null ) {
                     this.SuspendWipeActionEvent.WaitOne();
                 }
+                this.suspendme.WaitOne();
 
                 this.NotifyProgress(this._progress.Clone());
                 this.NotifyFileShredded(this._progress.FileProgress.CurrentNumber, this._progress.Clone());
@@ -129,7 +130,7 @@ namespace ShredderComInterop.Wiper {
 
         protected override void OnRunWorkerCompleted(RunWorkerCompletedEventArgs e) {
             if( this.OnCompleted != null ) {
-                this.OnCompleted(new RunWorkerCompletedEventArgs(true, this._isError ? new Exception("Not finsihed") : null, this._isStopped));
+                this.OnCompleted(new RunWorkerCompletedEventArgs(true, this._isError ? new Exception("Not finsihed") : e.Error, this._isStopped));
             }
 
             ShredderComInterop.Misc.Log.Info("Shredding completed.");
@@ -186,8 +187,8 @@ namespace ShredderComInterop.Wiper {
             this._isStopped = true;
             if( this.shredder != null ) {
                 ShredderComInterop.Misc.Log.Info("Stopping");
-                if( this.suspendme.WaitOne(1) ) {
-                    this.suspendme.Reset();
+                if( !this.suspendme.WaitOne(1) ) {
+                    this.suspendme.Set();
                 }
                 this.shredder.Stop();
                 this.completeEvent.WaitOne();
@@ -198,8 +199,8 @@ namespace ShredderComInterop.Wiper {
         public void PauseThread() {
             if( this.shredder != null ) {
                 ShredderComInterop.Misc.Log.Info("Pausing Thread");
-                if( !this.suspendme.WaitOne(1) ) {
-                    this.suspendme.Set();
+                if( this.suspendme.WaitOne(1) ) {
+                    this.suspendme.Reset();
                 }
                 ShredderComInterop.Misc.Log.Info("Paused Thread");
             }
@@ -208,8 +209,8 @@ namespace ShredderComInterop.Wiper {
         public void ResumeThread() {
             if( this.shredder != null ) {
                 ShredderComInterop.Misc.Log.Info("Resuming Thread");
-                if( this.suspendme.WaitOne(1)) {
-                    this.suspendme.Reset();
+                if( !this.suspendme.WaitOne(1)) {
+                    this.suspendme.Set();
                 }
                 ShredderComInterop.Misc.Log.Info("Resumed Thread");
             }
@@ -218,8 +219,8 @@ namespace ShredderComInterop.Wiper {
         public void Pause() {
             if( this.shredder != null ) {
                 ShredderComInterop.Misc.Log.Info("Pausing");
-                if( !this.suspendme.WaitOne(1) ) {
-                    this.suspendme.Set();
+                if( this.suspendme.WaitOne(1) ) {
+                    this.suspendme.Reset();
                 }
                 this.shredder.Pause();
                 ShredderComInterop.Misc.Log.Info("Paused");
@@ -229,8 +230,8 @@ namespace ShredderComInterop.Wiper {
         public void Resume() {
             if( this.shredder != null ) {
                 ShredderComInterop.Misc.Log.Info("Resuming");
-                if( this.suspendme.WaitOne(1) ) {
-                    this.suspendme.Reset();
+                if( !this.suspendme.WaitOne(1) ) {
+                    this.suspendme.Set();
                 }
                 this.shredder.Resume();
                 ShredderComInterop.Misc.Log.Info("Resumed");
@@ -247,7 +248,7 @@ namespace ShredderComInterop.Wiper {
 
                     string devicePath = GetPhysicalPath(d.RootDirectory.ToString());
 
-                    if( physicalPath.StartsWith(devicePath) ) {
+                    if( physicalPath.StartsWith(devicePath + "\\") ) {
                         string driveLetter = d.Name.Replace("\\", "");
                         return physicalPath.Replace(devicePath, driveLetter);
                     }

@@ -44,7 +44,8 @@ namespace ShredderComInterop.Wiper
                 StepProgress = this.StepProgress.Clone(),
                 FileProgress = this.FileProgress.Clone(),
                 OverallProgress = this.OverallProgress.Clone(),
-                CurrentFile = this.CurrentFile
+                CurrentFile = this.CurrentFile,
+                IsFailed = this.IsFailed
             };
             return prog;
         }

@@ -29,6 +29,12 @@ namespace ShredderComInterop.Tests
         }
 
         [Fact]
+        public void ACloneOfAFailedProgressIsFailed()
+        {
+            Assert.True(new Progress { IsFailed = true }.Clone().IsFailed);
+        }
+
+        [Fact]
         public void FinishTurnsStartingIntoNotCompletedAndSuccessIntoAHundredPercent()
         {
             var started = new ItemProgress { TotalBytes = 10 };

@@ -118,6 +118,29 @@ namespace ShredderComInterop.Tests
         }
 
         [Fact]
+        public void PauseThreadHoldsTheNextItemUntilResumeThread()
+        {
+            var paused = new ManualResetEventSlim();
+            var operation = new DiskWipeOperation(new WipeMethod(), new Settings(), new[] { Temp, Temp });
+            var run = new Run(operation, p =>
+            {
+                if (!paused.IsSet && p.FileProgress.CurrentBytes > 0)
+                {
+                    operation.PauseThread();
+                    paused.Set();
+                }
+            });
+            Assert.True(paused.Wait(TimeSpan.FromSeconds(30)));
+            Thread.Sleep(500);
+            Assert.Null(run.Completed);
+            Assert.Empty(run.Statuses(1));
+            operation.ResumeThread();
+            run.Wait();
+
+            Assert.Equal(WipeStatus.Sucess, run.Statuses(1).Last());
+        }
+
+        [Fact]
         public void StopEndsTheWipeAndBreaksTheItemsNotDone()
         {
             Thread stopper = null;
