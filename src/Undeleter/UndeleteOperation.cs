@@ -74,10 +74,9 @@ namespace ShredderComInterop.Undeleter
                 }
                 catch (Exception e)
                 {
-                    // A scan failure is logged and swallowed. The operation then completes
-                    // normally with whatever records were collected so far.
+                    // A scan failure is logged and passed on, so the operation reports it.
                     _log.ErrorFormat("Impossible run/continue scan, {0}, {1}", e.Message, e.StackTrace);
-                    return;
+                    throw;
                 }
             }
 
@@ -126,8 +125,7 @@ namespace ShredderComInterop.Undeleter
             catch (Exception e)
             {
                 // OnError is raised and the exception is rethrown, so the task still faults.
-                // Errors from the native scan itself are swallowed lower down, so they never reach
-                // this path.
+                // Errors from the native scan itself reach this path too.
                 CSU.Call(ctx.operation, ctx.operation.OnError, e);
                 throw;
             }
@@ -340,41 +338,44 @@ namespace ShredderComInterop.Undeleter
                 SF_USE_FAT_COPY = 0x2,
                 SF_DEEP_TUNE_1 = 0x4,
                 SF_DEEP_TUNE_2 = 0x8,
-                SF_DEEP_TUNE_3 = 10,
-                SF_DEEP_TUNE_4 = 20,
-                SF_DEEP_TUNE_5 = 40,
-                SF_DEEP_TUNE_6 = 80,
-                SF_DEEP_TUNE_7 = 100,
+                SF_DEEP_TUNE_3 = 0x10,
+                SF_DEEP_TUNE_4 = 0x20,
+                SF_DEEP_TUNE_5 = 0x40,
+                SF_DEEP_TUNE_6 = 0x80,
+                SF_DEEP_TUNE_7 = 0x100,
             }
             public void Scan()
             {
+                int bit = 0;
+                var result = ScanErrCode.SE_SUCCESS;
                 try
                 {
                     // A static bit field tracks which native library is busy. Bit 1 marks Scan.dll
-                    // and bit 2 marks Scan1.dll. A second concurrent scan falls through to the
-                    // other library. If both bits are set, the call returns without scanning.
-                    if ((c & 1) == 0)
+                    // and bit 2 marks Scan1.dll. Each bit is tested and set in one atomic step, so a
+                    // second concurrent scan falls through to the other library. If both bits are
+                    // set, the call returns without scanning.
+                    if ((Interlocked.Or(ref c, 1) & 1) == 0)
                     {
-                        c |= 1;
-                        ScanDrive1(_drive, ScanMode.SM_SIMPLE,
+                        bit = 1;
+                        result = ScanDrive1(_drive, ScanMode.SM_SIMPLE,
                             ScanFlag.SF_DETECT,
                             ScanCallback);
-                        // XOR clears the bit only because it was set just above. If ScanDrive1
-                        // throws, the catch skips this line and the bit stays set.
-                        c ^= 1;
                     }
-                    else if ((c & 2) == 0)
+                    else if ((Interlocked.Or(ref c, 2) & 2) == 0)
                     {
-                        c |= 2;
-                        ScanDrive2(_drive, ScanMode.SM_SIMPLE,
+                        bit = 2;
+                        result = ScanDrive2(_drive, ScanMode.SM_SIMPLE,
                             ScanFlag.SF_DETECT,
                             ScanCallback);
-                        c ^= 2;
                     }
                 }
-                catch (Exception)
+                finally
                 {
+                    // The bit this scan took is cleared even when the native call throws.
+                    Interlocked.And(ref c, ~bit);
                 }
+                if (result != ScanErrCode.SE_SUCCESS && result != ScanErrCode.SE_SCAN_INTERRUPTED)
+                    throw new InvalidOperationException(string.Format("Scan of {0} failed: {1}", _drive, result));
             }
         }
 

@@ -71,15 +71,17 @@ namespace ShredderComInterop.Tests
         }
 
         [Fact]
-        public void ABadDriveRaisesAnErrorAndTheGoodDriveIsStillScanned()
+        public void BadDrivesRaiseErrorsAndTheGoodDriveIsStillScanned()
         {
-            var operation = new UndeleteMultiScanOperation(new[] { new Disk { Path = "Q", Size = 100 }, new Disk { Path = "R:\\", Size = 300 } }, CancellationToken.None);
-            Exception error = null;
-            operation.OnError += (s, e) => error = e.Data;
+            // "S:" is a drive that the scanner can't open: there is no such folder.
+            var operation = new UndeleteMultiScanOperation(new[] { new Disk { Path = "Q", Size = 100 }, new Disk { Path = "S:\\", Size = 100 }, new Disk { Path = "R:\\", Size = 300 } }, CancellationToken.None);
+            var errors = new List<Exception>();
+            operation.OnError += (s, e) => errors.Add(e.Data);
             operation.Start();
 
             Assert.Equal(new[] { "c.txt" }, operation.Result.Select(r => r.Name));
-            Assert.IsType<ArgumentOutOfRangeException>(error);
+            Assert.IsType<ArgumentOutOfRangeException>(errors[0]);
+            Assert.Contains("SE_CANNOT_OPEN_DRIVE", errors[1].Message);
         }
     }
 }
