@@ -8,10 +8,10 @@ using log4net;
 
 namespace ShredderComInterop.Undeleter
 {
-    class UndeleteOperation : Task<IEnumerable<ShredderComInterop.Undeleter.FileRecord>>
+    class UndeleteOperation : Task<IEnumerable<FileRecord>>
     {
         public event ContainingEventHandler<double> OnProgress;
-        public event ContainingEventHandler<ShredderComInterop.Undeleter.FileRecord> OnFileFound;
+        public event ContainingEventHandler<FileRecord> OnFileFound;
         public event ContainingEventHandler<Exception> OnError;
         public event EventHandler OnComplete;
 
@@ -289,7 +289,7 @@ namespace ShredderComInterop.Undeleter
 
             private string _drive;
             private CancellationToken _cancellationToken;
-            private static int c = 0;
+            private static int _busyLibraries = 0;
             public FileUndeleterWrapper(CancellationToken cancellationToken)
             {
                 _cancellationToken = cancellationToken;
@@ -354,14 +354,14 @@ namespace ShredderComInterop.Undeleter
                     // and bit 2 marks Scan1.dll. Each bit is tested and set in one atomic step, so a
                     // second concurrent scan falls through to the other library. If both bits are
                     // set, the call returns without scanning.
-                    if ((Interlocked.Or(ref c, 1) & 1) == 0)
+                    if ((Interlocked.Or(ref _busyLibraries, 1) & 1) == 0)
                     {
                         bit = 1;
                         result = ScanDrive1(_drive, ScanMode.SM_SIMPLE,
                             ScanFlag.SF_DETECT,
                             ScanCallback);
                     }
-                    else if ((Interlocked.Or(ref c, 2) & 2) == 0)
+                    else if ((Interlocked.Or(ref _busyLibraries, 2) & 2) == 0)
                     {
                         bit = 2;
                         result = ScanDrive2(_drive, ScanMode.SM_SIMPLE,
@@ -372,7 +372,7 @@ namespace ShredderComInterop.Undeleter
                 finally
                 {
                     // The bit this scan took is cleared even when the native call throws.
-                    Interlocked.And(ref c, ~bit);
+                    Interlocked.And(ref _busyLibraries, ~bit);
                 }
                 if (result != ScanErrCode.SE_SUCCESS && result != ScanErrCode.SE_SCAN_INTERRUPTED)
                     throw new InvalidOperationException(string.Format("Scan of {0} failed: {1}", _drive, result));
