@@ -166,7 +166,7 @@ namespace ShredderComInterop.Wiper {
             ShredderComInterop.Misc.Log.Info(string.Format("Status: {0}, File: {1}, Process: {2}, Description {3}", info.GetStatus(), info.GetSourceName(), info.GetProcessName(), info.GetDescription()));
             this._progress.FileProgress.ErrorMessage = string.Empty;
             WipeStatus status = (WipeStatus)info.GetStatus();
-            this._progress.FileProgress.StatusCode = (WipeStatus)(status == WipeStatus.Cancel ? WipeStatus.InvalidStatus : status);
+            this._progress.FileProgress.StatusCode = status == WipeStatus.Cancel ? WipeStatus.InvalidStatus : status;
             if( this._progress.FileProgress.StatusCode.IsFailed()) {
                 if( !string.IsNullOrEmpty(info.GetDescription()) ) {
                     this._progress.FileProgress.ErrorMessage = string.Format(" {0}", info.GetDescription());
@@ -260,10 +260,9 @@ namespace ShredderComInterop.Wiper {
         }
 
         private string GetPhysicalPath(string path) {
-            string sourcepath = path;
             StringBuilder sb = new StringBuilder(250);
-            string Root = Path.GetPathRoot(sourcepath).Replace("\\", ""); //retrieve the drive letter and remove \
-            QueryDosDevice(Root, sb, 250);  //now the stringbuilder contains the physical paths of that drive
+            string root = Path.GetPathRoot(path).Replace("\\", ""); //retrieve the drive letter and remove \
+            QueryDosDevice(root, sb, 250);  //now the stringbuilder contains the physical paths of that drive
 
             return sb.ToString();
         }
