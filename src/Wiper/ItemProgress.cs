@@ -54,7 +54,7 @@ namespace ShredderComInterop.Wiper {
             this.StatusCode = this.StatusCode == WipeStatus.Starting ? WipeStatus.NotCompleted : this.StatusCode;
             if (this.StatusCode == WipeStatus.Sucess) {
                 this.CurrentBytes = this.TotalBytes;
-                this._currentProgress = 100;
+                this._currentProgress = Progress.PERCENTS;
             }
         }
 
