@@ -12,9 +12,9 @@ namespace ShredderComInterop.Wiper {
 
 		public DiskWipeOperation(WipeMethod method, Settings settings, string[] itemsToWipe) :
 			base(method, settings, itemsToWipe, (s, f) => { 
-				int rest;
-				s.WipeDisk(f.Replace("\\", ""), out rest);
-				ExceptionHelper.HandleErrorResult(rest);
+				int result;
+				s.WipeDisk(f.Replace("\\", ""), out result);
+				ExceptionHelper.HandleErrorResult(result);
 			}){
 
             this._totalSize = 0;

@@ -12,9 +12,9 @@ namespace ShredderComInterop.Wiper {
 
 		public EntireDiskWipeOperation(WipeMethod method, Settings settings, string[] itemsToWipe) :
 			base(method, settings, itemsToWipe, (s, f) => {
-				int rest;
-				s.WipeEntireDisk(f.Replace("\\", ""), out rest);
-				ExceptionHelper.HandleErrorResult(rest);
+				int result;
+				s.WipeEntireDisk(f.Replace("\\", ""), out result);
+				ExceptionHelper.HandleErrorResult(result);
 			}){
 
             this._totalSize = 0;
